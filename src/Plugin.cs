@@ -38,7 +38,7 @@ namespace HelmetToggleMod
 
         private void OnDestroy()
         {
-            if (_harmony != null) _harmony.UnpatchSelf();
+            if (_harmony != null) _harmony.UnpatchAll(_harmony.Id);
         }
     }
 }
