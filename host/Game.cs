@@ -146,18 +146,22 @@ public class Game
             case "build": Local.m_placeMode = arg == "on"; break;
             case "dead": Local.m_health = 0f; break;
             case "lang": Localization.instance.SetLanguage(arg); break;
+            case "data": // custom data as a loaded character holds it: "data Key Value"
+                string[] kv = arg.Split(new[] { ' ' }, 2);
+                Local.m_customData[kv[0]] = kv.Length > 1 ? kv[1] : "";
+                break;
             case "item":
                 Local.m_rightItem = arg == "on" ? new ItemDrop.ItemData { m_name = "Club" } : null;
                 ve.SetRightItem(arg == "on" ? "Club" : null);
                 break;
             case "helmet": ve.SetHelmetItem(arg); Remote.GetVisEquipment().SetHelmetItem(arg); break;
             case "set":
-                string[] kv = arg.Split(new[] { ' ' }, 2);
-                int dot = kv[0].LastIndexOf('.');
-                var entry = Plugin.Config[kv[0].Substring(0, dot), kv[0].Substring(dot + 1)];
-                if (entry == null) { System.Console.WriteLine("no setting " + kv[0]); break; }
-                entry.SetSerializedValue(kv.Length > 1 ? kv[1] : "");
-                System.Console.WriteLine("set " + kv[0] + " = " + entry.GetSerializedValue());
+                // "Section.Key value": sections hold spaces but no dot, keys neither.
+                int dot = arg.IndexOf('.'), space = dot < 0 ? -1 : arg.IndexOf(' ', dot);
+                var entry = space < 0 ? null : Plugin.Config[arg.Substring(0, dot), arg.Substring(dot + 1, space - dot - 1)];
+                if (entry == null) { System.Console.WriteLine("no setting: " + arg); break; }
+                entry.SetSerializedValue(arg.Substring(space + 1));
+                System.Console.WriteLine("set " + arg.Substring(0, space) + " = " + entry.GetSerializedValue());
                 break;
             case "show":
                 System.Console.WriteLine(Show("local", Local));
