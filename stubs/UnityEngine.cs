@@ -230,12 +230,6 @@ namespace UnityEngine
             for (Transform x = this; x != null; x = x._parent) if (x == t) return true;
             return false;
         }
-
-        public Transform Find(string n)
-        {
-            foreach (Transform t in GetComponentsInChildren<Transform>()) if (t.name == n) return t;
-            return null;
-        }
     }
 
     /// <summary>Draws a box given in its object's space; bounds are the world box around it.</summary>
