@@ -37,7 +37,6 @@ public class Game
         Player.m_localPlayer = Local;
         Remote = MakePlayer("Remote");
         Remote.GetComponent<ZNetView>().GetZDO().SetOwner(2L);
-        Remote.transform.position = new Vector3(-3f, 0f, 0f);
         _chair = MakeSeat(new Vector3(0f, 0f, 0f), "piece_table");
         _craftingChair = MakeSeat(new Vector3(10f, 0f, 0f), "piece_craftingtable");
 
@@ -107,9 +106,13 @@ public class Game
 
     public static ZDO Zdo(Player p) { return p.GetComponent<ZNetView>().GetZDO(); }
 
-    /// <summary>One frame; then the network hands the local player's data on to the remote copy.</summary>
+    /// <summary>
+    /// One frame. The remote player is the local one as another client sees it: the network hands on its pose before
+    /// the frame and its ZDO after it.
+    /// </summary>
     public void Frame()
     {
+        Remote.transform.SetPositionAndRotation(Local.transform.position, Local.transform.rotation);
         World.Frame(Step);
         ZDO from = Zdo(Local);
         if (from.DataRevision != _synced) { Zdo(Remote).Deserialize(from); _synced = from.DataRevision; }

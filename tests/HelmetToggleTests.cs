@@ -123,7 +123,7 @@ public class HelmetToggleTests : IDisposable
         Run("wait 0.5");
         Assert.Equal(Belt, Mode(_game.Remote));
         Assert.Equal("Hips", Helmet(_game.Remote).transform.parent.name);
-        Near(Hips(_game.Remote) + new Vector3(0.15f, 0.1f, -0.3f), Helmet(_game.Remote).transform.position);
+        Near(Helmet(_game.Local).transform.position, Helmet(_game.Remote).transform.position);
         Assert.Equal(revision, remote.DataRevision);
     }
 
