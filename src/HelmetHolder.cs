@@ -9,7 +9,6 @@
  * transfer carry it and write new rotations.
  */
 using System;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 

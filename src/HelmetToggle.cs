@@ -12,8 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Configuration;
-using Jotunn.Managers;
-using Jotunn.Utils;
 using HarmonyLib;
 using UnityEngine;
 

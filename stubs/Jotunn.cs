@@ -1,4 +1,4 @@
-// Stand-in for Jotunn: its logger (to the console), its GUID, the network compatibility attribute and the Managers namespace.
+// Stand-in for Jotunn: its logger (to the console), its GUID and the network compatibility attribute.
 using System;
 
 namespace Jotunn
@@ -28,10 +28,4 @@ namespace Jotunn.Utils
         public VersionStrictness EnforceSameVersion;
         public NetworkCompatibility(CompatibilityLevel level, VersionStrictness strictness) { EnforceModOnClients = level; EnforceSameVersion = strictness; }
     }
-}
-
-namespace Jotunn.Managers
-{
-    /// <summary>No manager is called; this type only makes the imported namespace exist.</summary>
-    public static class ManagersNamespace { }
 }
