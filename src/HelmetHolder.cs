@@ -285,7 +285,7 @@ namespace HelmetToggleMod
             foreach (Cloth c in copy.GetComponentsInChildren<Cloth>(true)) UnityEngine.Object.Destroy(c);
             // The holder's world scale, divided out below so each new bone keeps its source's
             // world scale.
-            Vector3 joy = holder.transform.lossyScale;
+            Vector3 holderScale = holder.transform.lossyScale;
             int count = 0;
             SkinnedMeshRenderer[] srcRenderers = inst.GetComponentsInChildren<SkinnedMeshRenderer>(true);
             SkinnedMeshRenderer[] cpyRenderers = copy.GetComponentsInChildren<SkinnedMeshRenderer>(true);
@@ -293,7 +293,7 @@ namespace HelmetToggleMod
             // in the same order.
             for (int k = 0; k < cpyRenderers.Length && k < srcRenderers.Length; k++)
             {
-                SkinnedMeshRenderer link = cpyRenderers[k];
+                SkinnedMeshRenderer copyRenderer = cpyRenderers[k];
                 Transform[] old = srcRenderers[k].bones;
                 if (old == null || old.Length == 0) continue;
                 var mapped = new Transform[old.Length];
@@ -307,18 +307,18 @@ namespace HelmetToggleMod
                     n.SetParent(holder.transform, false);
                     n.SetPositionAndRotation(old[i].position, old[i].rotation);
                     Vector3 s = old[i].lossyScale;
-                    n.localScale = new Vector3(s.x / joy.x, s.y / joy.y, s.z / joy.z);
+                    n.localScale = new Vector3(s.x / holderScale.x, s.y / holderScale.y, s.z / holderScale.z);
                     mapped[i] = n;
                 }
                 // The root bone maps to its own copy when it is among the bones, and to the holder
                 // otherwise.
                 int rootIndex = srcRenderers[k].rootBone != null ? Array.IndexOf(old, srcRenderers[k].rootBone) : -1;
-                link.bones = mapped;
-                link.rootBone = rootIndex >= 0 && mapped[rootIndex] != null ? mapped[rootIndex] : holder.transform;
+                copyRenderer.bones = mapped;
+                copyRenderer.rootBone = rootIndex >= 0 && mapped[rootIndex] != null ? mapped[rootIndex] : holder.transform;
                 // Updating when offscreen keeps the renderer's bounds current, and Bounds reads
                 // them.
-                link.updateWhenOffscreen = true;
-                link.enabled = true;
+                copyRenderer.updateWhenOffscreen = true;
+                copyRenderer.enabled = true;
                 count++;
             }
             // When no renderer had bones, the whole holder, copy included, is destroyed.
@@ -540,10 +540,10 @@ namespace HelmetToggleMod
             Transform body = _player.transform;
             Vector3 grip = GripOffset;
             // This is the resting pose Place wrote this frame: the end point of the path.
-            Vector3 belted = helmet.position;
+            Vector3 resting = helmet.position;
             // For moves that do not touch the table, a destination out of arm's reach ends the
             // animation.
-            if (!TouchesTable && !CanReach(belted + grip)) { Stop(); return; }
+            if (!TouchesTable && !CanReach(resting + grip)) { Stop(); return; }
             if (TouchesTable) LeanTowardTable(time);
             // The start point is the belt pose for a belt-to-table move, and the head joint with
             // the pickup rotation otherwise.
@@ -562,7 +562,7 @@ namespace HelmetToggleMod
             // down and 0.21 m forward.
             Vector3 onDisplay = _equipment.m_helmet.position + body.TransformDirection(0.16f, -0.28f, 0.21f);
             Vector3 place = time < DisplayAt ? Vector3.Lerp(heldAt, onDisplay, Smooth(ReachEnd, DisplayAt, time))
-                : Vector3.Lerp(onDisplay, belted, set);
+                : Vector3.Lerp(onDisplay, resting, set);
             // The arm's weight falls from 1 to 0 between 0.9 and 1.09, handing the pose back to
             // the animation.
             AimArm(place + grip, 1f - Smooth(SetDownAt, Duration, time));
@@ -634,25 +634,25 @@ namespace HelmetToggleMod
             if (weight <= 0f) return;
             Vector3 shoulder = _upper.position, elbow = _forearm.position, wrist = _hand.position;
             // Lengths of the upper arm and forearm; bones shorter than 1 cm are left alone.
-            float furled = Vector3.Distance(shoulder, elbow), felled = Vector3.Distance(elbow, wrist);
-            if (furled < 0.01f || felled < 0.01f) return;
+            float upperLength = Vector3.Distance(shoulder, elbow), forearmLength = Vector3.Distance(elbow, wrist);
+            if (upperLength < 0.01f || forearmLength < 0.01f) return;
             // The weight moves the target between the current wrist and the goal.
             Vector3 toward = Vector3.Lerp(wrist, target, weight) - shoulder;
             if (toward.sqrMagnitude < 0.0001f) return;
             Vector3 dir = toward.normalized;
             // The distance is clamped so a triangle always exists between the two lengths and
             // their sum.
-            float reach = Mathf.Clamp(toward.magnitude, Mathf.Abs(furled - felled) + 0.001f, furled + felled - 0.001f);
+            float reach = Mathf.Clamp(toward.magnitude, Mathf.Abs(upperLength - forearmLength) + 0.001f, upperLength + forearmLength - 0.001f);
             // Law of cosines: along is how far the elbow projects along the shoulder-to-target
             // line, and across is its height off that line. Example: 0.3, 0.3 and a reach of 0.4
             // give 0.2 and about 0.224.
-            float along = (furled * furled - felled * felled + reach * reach) / (2f * reach);
-            float across = Mathf.Sqrt(Mathf.Max(0f, furled * furled - along * along));
-            Vector3 restHorizontal = Vector3.ProjectOnPlane(elbow - shoulder, dir).normalized;
-            Vector3 sideHorizontal = Vector3.ProjectOnPlane(_player.transform.TransformDirection(1f, -0.6f, -0.1f), dir).normalized;
+            float along = (upperLength * upperLength - forearmLength * forearmLength + reach * reach) / (2f * reach);
+            float across = Mathf.Sqrt(Mathf.Max(0f, upperLength * upperLength - along * along));
+            Vector3 currentSide = Vector3.ProjectOnPlane(elbow - shoulder, dir).normalized;
+            Vector3 bodySide = Vector3.ProjectOnPlane(_player.transform.TransformDirection(1f, -0.6f, -0.1f), dir).normalized;
             // The bend turns from the elbow's current side toward a fixed body-space side (right,
             // down, slightly back). Player forward is used when that is degenerate.
-            Vector3 side = Vector3.Lerp(restHorizontal, sideHorizontal, weight);
+            Vector3 side = Vector3.Lerp(currentSide, bodySide, weight);
             if (side.sqrMagnitude < 0.001f) side = Vector3.ProjectOnPlane(_player.transform.forward, dir);
             Vector3 bent = shoulder + dir * along + side.normalized * across;
             Vector3 held = shoulder + dir * reach;
