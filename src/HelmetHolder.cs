@@ -138,7 +138,7 @@ namespace HelmetToggleMod
             if (_hips == null) _hips = FindHips(ve);
             _hasHipBind = _hips != null && BindRot(ve, _hips, out _hipsRel);
             // Belt: hips space, shared by the game's meshes and the copy.
-            t.SetParent(Mode == 1 && _hasHipBind ? _hips : transform, true);
+            t.SetParent(Mode == HelmetToggle.Belt && _hasHipBind ? _hips : transform, true);
             // Placed right away so the first frame is already correct.
             Place();
         }
@@ -153,11 +153,11 @@ namespace HelmetToggleMod
         // Re-places the shown model every frame and lets a running transfer carry it. A stale copy goes away.
         private void LateUpdate()
         {
-            if (Mode == 0 && _transfer != null && _transfer.IsReaching) _transfer.Reach();
+            if (Mode == HelmetToggle.Head && _transfer != null && _transfer.IsReaching) _transfer.Reach();
             // The copy is discarded when the game's instance is gone or the helmet leaves the belt
             // and table.
-            if (_baked != null && (Source == null || Mode == 0)) { Forget(); return; }
-            if (Inst == null || _skinned || Mode == 0) return;
+            if (_baked != null && (Source == null || Mode == HelmetToggle.Head)) { Forget(); return; }
+            if (Inst == null || _skinned || Mode == HelmetToggle.Head) return;
             try
             {
                 // Place must run before Carry: Carry reads the resting position Place just wrote
@@ -177,7 +177,7 @@ namespace HelmetToggleMod
         private void Place()
         {
             Transform t = Inst.transform;
-            if (Mode == 1)
+            if (Mode == HelmetToggle.Belt)
             {
                 // The belt uses the configured scale factor; the table always uses 1.
                 SetScale(t, HelmetToggle.BeltScale.Value);
@@ -495,10 +495,10 @@ namespace HelmetToggleMod
             _started = started;
         }
 
-        internal bool StartsOnBeltAndEndsOnTable { get { return _started != 0 && _fromMode == 1 && _targetMode == 2; } }
-        private bool TouchesTable { get { return _fromMode == 2 || _targetMode == 2; } }
+        internal bool StartsOnBeltAndEndsOnTable { get { return _started != 0 && _fromMode == HelmetToggle.Belt && _targetMode == HelmetToggle.Table; } }
+        private bool TouchesTable { get { return _fromMode == HelmetToggle.Table || _targetMode == HelmetToggle.Table; } }
 
-        internal bool IsReaching { get { float _; return TryGetTime(out _) && _ < ReachEnd; } }
+        internal bool IsReaching { get { float time; return TryGetTime(out time) && time < ReachEnd; } }
 
         // While the arm is still reaching, the helmet keeps showing where it comes from.
         internal int VisualMode(int actualMode)
@@ -507,9 +507,9 @@ namespace HelmetToggleMod
             // the helmet worn. From head to belt, the first 0.25 s still shows it worn.
             float time;
             if (!TryGetTime(out time)) return actualMode;
-            if (_targetMode == 0)
-                return time < ReachEnd ? 0 : _fromMode;
-            if (_fromMode == 0 && time < ReachEnd) return 0;
+            if (_targetMode == HelmetToggle.Head)
+                return time < ReachEnd ? HelmetToggle.Head : _fromMode;
+            if (_fromMode == HelmetToggle.Head && time < ReachEnd) return HelmetToggle.Head;
             return actualMode;
         }
 
@@ -618,12 +618,12 @@ namespace HelmetToggleMod
                 || HelmetToggle.HelmetItem(_equipment) != _helmet || RightItemVisual(_equipment) != null
                 || !CanMoveArm(_player, HelmetToggle.IsSeatedOnChair(_player))) { Stop(); return false; }
             // Ticks are converted to seconds.
-            double elapsed = (ZNet.instance.GetTime().Ticks - _started) / 10000000.0;
+            double elapsed = (ZNet.instance.GetTime().Ticks - _started) / (double)TimeSpan.TicksPerSecond;
             // A start up to 0.2 s ahead of the game clock is tolerated and counted as zero.
             if (elapsed < -0.2 || elapsed >= Duration) { Stop(); return false; }
             float clock = Mathf.Max(0f, (float)elapsed);
             // Moves to the head play the same timeline backward.
-            time = _targetMode == 0 ? Duration - clock : clock;
+            time = _targetMode == HelmetToggle.Head ? Duration - clock : clock;
             return true;
         }
 
