@@ -100,10 +100,10 @@ namespace HelmetToggleMod
         internal static Quaternion BeltAnglesQ;
 
         /// <summary>
-        /// _t counts down to the next state evaluation, and _whyT counts down to the next
+        /// _checkT counts down to the next state evaluation, and _whyT counts down to the next
         /// combat-reason log line.
         /// </summary>
-        private static float _t;
+        private static float _checkT;
         private static float _whyT;
 
         /// <summary>
@@ -218,7 +218,7 @@ namespace HelmetToggleMod
 
         /// <summary>
         /// Key handling and the combat timer run on every call, but mode evaluation is throttled to
-        /// CheckEvery. The toggle sets _t to 0 so the new state is published on this same call, and
+        /// CheckEvery. The toggle sets _checkT to 0 so the new state is published on this same call, and
         /// sets _whyT to 0 so the combat reason is logged at once.
         /// </summary>
         internal static void Tick(Player p)
@@ -234,7 +234,7 @@ namespace HelmetToggleMod
                 p.Message(MessageHud.MessageType.TopLeft,
                     now ? Say("Helmet belt mode", "Miğfer bel modunda") : Say("Helmet on", "Miğfer başta"), 0, null);
                 Log.Info("Toggle key: " + (now ? "to belt" : "to head"));
-                _t = 0f; _whyT = 0f;
+                _checkT = 0f; _whyT = 0f;
             }
 
             // Time since the last local fight.
@@ -244,12 +244,12 @@ namespace HelmetToggleMod
             if (p.InAttack() || p.IsBlocking() || p.IsDrawingBow()) {
                 _combatT = 0f; _why = "attack/block/bow";
             }
-            _whyT -= dt;
-            _t    -= dt;
+            _whyT   -= dt;
+            _checkT -= dt;
             // With CheckEvery at 0.25 s and 60 frames per second, about one call in fifteen gets
             // past this point.
-            if (_t > 0f) return;
-            _t = CheckEvery;
+            if (_checkT > 0f) return;
+            _checkT = CheckEvery;
 
             // keyToggled lets Publish animate the move back to the head when the key asked for it.
             // Returning here also skips the enemy scan whenever belt mode is off.
@@ -260,19 +260,19 @@ namespace HelmetToggleMod
             // True means combat still counts as active. For example, with CombatEndSeconds 8 and
             // the last attack 5 s ago, 5 < 8 and the helmet stays on the head; after 8 s it goes
             // back to the belt.
-            bool allowWeaponBelt = AutoCombat.Value && _combatT < CombatLinger.Value;
+            bool inCombat = AutoCombat.Value && _combatT < CombatLinger.Value;
 
-            if (allowWeaponBelt && _whyT <= 0f) {
+            if (inCombat && _whyT <= 0f) {
                 Log.Info("Helmet should be on the belt but combat is active: " + _why);
                 _whyT = WhyEvery;
             }
 
-            int mode = allowWeaponBelt ? Head : Belt;
+            int mode = inCombat ? Head : Belt;
             Vector3 spot = Vector3.zero;
             float yaw = 0f;
             // A table is only tried outside combat. On failure SeatedAtTable leaves spot and yaw
             // at zero, and the mode stays Belt.
-            if (!allowWeaponBelt && AtTable.Value && SeatedAtTable(p, out spot, out yaw)) mode = Table;
+            if (!inCombat && AtTable.Value && SeatedAtTable(p, out spot, out yaw)) mode = Table;
             Publish(p, mode, spot, yaw, keyToggled);
         }
 
@@ -418,24 +418,24 @@ namespace HelmetToggleMod
             // The edge point is the box point nearest the player at the box's center height. The
             // direction from the edge to the center is then the inward direction.
             Vector3 edge    = b.ClosestPoint(new Vector3(me.x, b.center.y, me.z));
-            Vector3 toPlayer = b.center - edge; toPlayer.y = 0f;
-            Vector3 dir     = toPlayer.normalized;
+            Vector3 toCenter = b.center - edge; toCenter.y = 0f;
+            Vector3 dir     = toCenter.normalized;
 
             // First choice: just inside the near edge.
             // It is not aligned with the exact XZ bounds: it is moved toward supporting geometry.
-            Vector3 nearSpot = edge + dir * Mathf.Min(TableInset.Value, toPlayer.magnitude);
+            Vector3 nearSpot = edge + dir * Mathf.Min(TableInset.Value, toCenter.magnitude);
             if (!FindTableSurface(cs, b, nearSpot, out spot)) return false;
 
             // For a true in-and-out swing use an exact inset while keeping the same fallback.
             if (AnimateTransfer.Value && TableInset.Value > 0.18f &&
-                FindTableSurface(cs, b, edge + dir * Mathf.Min(0.18f, toPlayer.magnitude), out Vector3 short_) &&
-                Mathf.Abs(short_.y - spot.y) <= TableHeightTolerance) {
-                Vector3 d1 = spot - me, d0 = short_ - me;
+                FindTableSurface(cs, b, edge + dir * Mathf.Min(0.18f, toCenter.magnitude), out Vector3 shortSpot) &&
+                Mathf.Abs(shortSpot.y - spot.y) <= TableHeightTolerance) {
+                Vector3 d1 = spot - me, d0 = shortSpot - me;
                 d1.y = d0.y = 0f;
                 // The short spot replaces the main one only when the main spot is over 0.72 m away
                 // horizontally and the short one is nearer. For example, a main spot 0.9 m away
                 // (0.81 > 0.518) and a short one 0.6 m away selects the short one.
-                if (d1.sqrMagnitude > 0.72f * 0.72f && d0.sqrMagnitude < d1.sqrMagnitude) spot = short_;
+                if (d1.sqrMagnitude > 0.72f * 0.72f && d0.sqrMagnitude < d1.sqrMagnitude) spot = shortSpot;
             }
 
             Vector3 face = me - spot; face.y = 0f;
@@ -530,8 +530,8 @@ namespace HelmetToggleMod
         /// <summary>
         /// The equipped helmet's hash, used by IsHood to look up the item prefab.
         /// </summary>
-        internal static readonly HarmonyLib.AccessTools.FieldRef<VisEquipment, int> HelmetItem =
-            HarmonyLib.AccessTools.FieldRefAccess<VisEquipment, int>("m_helmetItem");
+        internal static readonly AccessTools.FieldRef<VisEquipment, int> HelmetItem =
+            AccessTools.FieldRefAccess<VisEquipment, int>("m_helmetItem");
 
         /// <summary>
         /// Reads the published helmet mode before the equipment visuals update and prepares
